@@ -1,0 +1,10 @@
+using System;
+
+namespace DWJobs.DataSourceLoader
+{
+    public interface IProcessFeed
+    {
+        Boolean Process();
+        Boolean ProcessEffectiveDate(Nullable<DateTime> effDate);
+    }
+}
