@@ -1,5 +1,6 @@
 using System;
 using DWJobs.Common;
+using AppEnvironment = DWJobs.Common.AppEnvironment;
 
 namespace DWJobs.DataSourceLoader
 {

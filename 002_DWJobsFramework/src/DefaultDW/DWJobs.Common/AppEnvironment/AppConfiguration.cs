@@ -313,7 +313,7 @@ namespace DWJobs.Common.AppEnvironment
 
         private static void SetLogFile() {
             var logFile = "etl_log.txt";
-            var user = WindowsIdentity.GetCurrent().Name;
+            var user = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
             var ua = "";
             if (user != null) {
                 if (user.LastIndexOf('.') >= 0 && user.LastIndexOf('.') < user.Length - 1) ua = user.Substring(user.LastIndexOf('.') + 1).ToUpper() + "_";
@@ -397,7 +397,7 @@ namespace DWJobs.Common.AppEnvironment
                     fileAppender.ActivateOptions();
 
                     var f = new FileInfo(oldFile);
-                    if (f.Length == 0) {
+                    if (oldFile != fileAppender.File && f.Length == 0) {
                         try {
                             File.Delete(oldFile);
                         } catch {}
