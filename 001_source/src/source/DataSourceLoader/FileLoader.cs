@@ -27,6 +27,7 @@ namespace DWJobs.DataSourceLoader
             FileInfo[] files = feedDirectory.GetFiles();
             foreach (var file in files)
                 fileNames.Add(file.FullName);
+            fileNames.Sort();
 
             List<DateTime?> datesToProcess = GetDatesToProcessFromListOfAvailableFiles(fileNames);
             return ProcessEffectiveDates(datesToProcess);

@@ -96,12 +96,12 @@ namespace DWJobs.DataSourceLoader
                         string sDt = m.Groups["EFF_DATE"].Value;
                         if (DateTime.TryParseExact(sDt, dateFormatForRegExp, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                         {
-                            this.filesForEffectiveDates.Add(dt, fileName.ToUpper());
+                            this.filesForEffectiveDates.Add(dt, fileName);
                             dates.Add(dt);
                         }
                     }
                     else
-                        this.fileWithoutEffectiveDate = fileName.ToUpper();
+                        this.fileWithoutEffectiveDate = fileName;
                 }
             }
 
@@ -213,7 +213,7 @@ namespace DWJobs.DataSourceLoader
 
             if (this.FeedTableLoadAction.PreLoadAction.Count > 0 && wasSuccessful == true)
             {
-                this.FeedStagingDB.DoPostLoadProcessing(datesToProcess == null ? null : datesToProcess.First(), datesToProcess == null ? null : datesToProcess.Last(), string.Join(" ", this.FeedTableLoadAction.PreLoadAction.ToArray()), ProcessFeed.FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, ProcessFeed.LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
+                this.FeedStagingDB.DoPostLoadProcessing(datesToProcess == null ? null : datesToProcess.FirstOrDefault(), datesToProcess == null ? null : datesToProcess.LastOrDefault(), string.Join(" ", this.FeedTableLoadAction.PreLoadAction.ToArray()), ProcessFeed.FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, ProcessFeed.LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
             }
 
             if (datesToProcess == null)
@@ -398,6 +398,7 @@ namespace DWJobs.DataSourceLoader
             try
             {
                 IProcessFeed processFeed = FeedProcessorFactory.Create(loadState.ThisFeed.FeedTableLoadAction, loadState.ThisFeed.FeedStagingDB);
+                ((ProcessFeed)processFeed).filesForEffectiveDates = loadState.ThisFeed.filesForEffectiveDates;
                 processFeed.ProcessEffectiveDate(loadState.DateToProcessInThread);
             }
             catch (Exception ex)
@@ -500,9 +501,6 @@ namespace DWJobs.DataSourceLoader
 
                         StringBuilder sb = new StringBuilder();
 
-                        if (append && FeedTableLoadAction.PrependRowNumberColumn)
-                            sb.Append(lineNumber.ToString() + fieldDeliniator);
-
                         string linePrefix = "";
                         string lineSuffix = "";
                         if (append && !FeedTableLoadAction.UseSqlBulkLoad && string.Join("", fields) != "")
@@ -515,6 +513,8 @@ namespace DWJobs.DataSourceLoader
                         }
 
                         sb.Append(linePrefix);
+                        if (append && FeedTableLoadAction.PrependRowNumberColumn)
+                            sb.Append(lineNumber.ToString() + fieldDeliniator);
                         sb.Append(string.Join(append ? fieldDeliniator : "|", fields));
                         sb.Append(lineSuffix);
                         if (ignoredFieldIndices.Count > 0)
@@ -564,7 +564,7 @@ namespace DWJobs.DataSourceLoader
                                 header = FeedTableLoadAction.HeaderRowReplacement;
                             else if (!FeedTableLoadAction.SourceHasAllTargetTableColumnsInTheSameOrder)
                                 if (!append)
-                                    header = sb.ToString();
+                                    header = string.Join("|", fields.Where((f, i) => !ignoredFieldIndices.Contains(i)));
                                 else
                                     throw new ApplicationException(string.Format("Error! Cannot determine column list for load (neither HeaderRowReplacement nor SourceHasAllTargetTableColumnsInTheSameOrder are defined for the source that does not have a header row) "));
 
@@ -583,7 +583,7 @@ namespace DWJobs.DataSourceLoader
                                 if (effDateIndex >= 0)
                                 {
                                     DateTime myDt;
-                                    if (DateTime.TryParseExact(fields[effDateIndex], DATE_FORMATS, CultureInfo.InvariantCulture, DateTimeStyles.None, out myDt))
+                                    if (DateTime.TryParseExact(fields[effDateIndex].Trim('\''), DATE_FORMATS, CultureInfo.InvariantCulture, DateTimeStyles.None, out myDt))
                                         effDate = myDt;
                                     else
                                         throw new ApplicationException(string.Format("Error processing {0} table. Cou1d not convert effectlve date value {1} to a date", FeedTableLoadAction.TableName, fields[effDateIndex]));
