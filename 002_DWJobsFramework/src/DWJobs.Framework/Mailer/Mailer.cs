@@ -24,7 +24,7 @@ namespace DWJobs.Common
                                             Dictionary<string, string> attachmentFilePathAndUserName,
                                             ILog log)
         {
-            string SmtpServer = "mailhost.....";
+            string SmtpServer = System.Configuration.ConfigurationManager.AppSettings["smtpServer"];
             try
             {
                 using (MailMessage message = new MailMessage(from, to, subject, body))
