@@ -266,7 +266,7 @@ namespace StagingServer
 
         private void Rpc(byte[] message)
         {
-            var reader = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
+            var reader = new BinaryReader(new MemoryStream(message));
             reader.BaseStream.Position = SkipAllHeaders(message);
             while (reader.BaseStream.Position < message.Length)
             {
