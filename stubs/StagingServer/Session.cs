@@ -131,7 +131,8 @@ namespace StagingServer
         /// <summary>[gen].[Load Data Source]: a bulk file or INSERT #NewData statements into the destination table.</summary>
         private void LoadDataSource(Dictionary<string, object> args)
         {
-            var target = string.Format("[{0}].[{1}]", Text(args, "@DestTableSchema"), Text(args, "@DestTableName"));
+            string schema = Text(args, "@DestTableSchema"), table = Text(args, "@DestTableName");
+            var target = string.Format("[{0}].[{1}]", schema, table);
             var effectiveDate = Text(args, "@EffectiveDate");
             var effectiveDateColumn = Text(args, "@EffectiveDateColumnName");
             var fieldTerminator = Text(args, "@DataFileFieldTerminator") ?? ",";
@@ -161,7 +162,7 @@ namespace StagingServer
 
                 var selected = Enumerable.Range(1, Columns("temp", "NewData").Count).Select(i => "column" + i).ToList();
                 if (columns == null)
-                    columns = Columns(target.Split('.')[0].Trim('[', ']'), target.Split('.')[1].Trim('[', ']')).Take(selected.Count).ToList();
+                    columns = Columns(schema, table).Take(selected.Count).ToList();
                 if (effectiveDateColumn != null && effectiveDate != null && !columns.Contains(effectiveDateColumn, StringComparer.OrdinalIgnoreCase))
                 {
                     columns.Add(effectiveDateColumn);
