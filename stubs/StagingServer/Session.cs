@@ -109,7 +109,7 @@ namespace StagingServer
                 case "gen.get next date to load data source":
                     AttachSchemas(new string[0]);
                     var last = Scalar(string.Format("SELECT MAX([{0}]) FROM [{1}].[{2}]", Text(args, "@EffectiveDateColumnName"), Text(args, "@DestTableSchema"), Text(args, "@DestTableName")));
-                    outputs["@NextEffectiveDate"] = last == null ? null : (object)DateTime.Parse(Convert.ToString(last, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture).Date.AddDays(1);
+                    outputs["@NextEffectiveDate"] = last == null ? new DateTime(1900, 1, 1) : DateTime.Parse(Convert.ToString(last, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture).Date.AddDays(1);
                     break;
                 case "stg.update statistics in staging db":
                     AttachSchemas(new string[0]);
@@ -150,7 +150,7 @@ namespace StagingServer
                     Run("DELETE FROM " + target + " WHERE [" + effectiveDateColumn + "] = $p", effectiveDate);
 
                 if (Text(args, "@IsUseBulkInsert") == "1")
-                    LoadFile(Text(args, "@DataFilePath"), Text(args, "@DataFileRowTerminator") ?? "\r\n", fieldTerminator);
+                    LoadFile(Text(args, "@DataFilePath"), Text(args, "@DataFileRowTerminator") ?? "\r\n", fieldTerminator, columns == null ? 1 : columns.Count);
                 else
                 {
                     var batches = GO.Split(Text(args, "@InsertStatements") ?? "").Where(b => b.Trim().Length > 0).ToList();
@@ -182,11 +182,11 @@ namespace StagingServer
                 Execute(postSql, new List<RpcParameter>());
         }
 
-        /// <summary>Fills temp.NewData from a delimited file; its encoding by its byte-order mark, else UTF-8.</summary>
-        private void LoadFile(string path, string rowTerminator, string fieldTerminator)
+        /// <summary>Fills temp.NewData from a delimited file; its encoding by its byte-order mark, else UTF-8. A file without rows gets emptyFileColumns columns.</summary>
+        private void LoadFile(string path, string rowTerminator, string fieldTerminator, int emptyFileColumns)
         {
             var rows = File.ReadAllText(path).Split(rowTerminator).Where(r => r.Length > 0).Select(r => r.Split(fieldTerminator)).ToList();
-            int count = Math.Max(1, rows.Count == 0 ? 0 : rows.Max(r => r.Length));
+            int count = rows.Count == 0 ? emptyFileColumns : rows.Max(r => r.Length);
             var names = Enumerable.Range(1, count).Select(i => "column" + i).ToList();
             Run("CREATE TEMP TABLE NewData (" + string.Join(", ", names) + ")");
             using (var insert = db.CreateCommand())

@@ -67,11 +67,15 @@ namespace DWJobs.Tests
         [Fact]
         public void EffectiveDatePlaceholderIsNextDateToLoadOrTheStartWithNonInitialFullLoad()
         {
-            fixture.Query("CREATE TABLE [stg].[Qe] (OrderDate TEXT, OrderId INTEGER); INSERT INTO [stg].[Qe] VALUES ('2024-01-02', 0)");
+            fixture.Query("CREATE TABLE [stg].[Qe] (OrderDate TEXT, OrderId INTEGER)");
             var action = Action("Qe", "<DateKeyColumn value='OrderDate'/>", "<Sql value=\"SELECT OrderDate, OrderId FROM [src].[Qs] WHERE OrderDate &gt;= date('&lt;EFF_DATE&gt;')\"/>");
 
             fixture.RunActions(action);
-            Assert.Equal(new[] { "2024-01-02|0", "2024-01-03|3" }, fixture.Query("SELECT * FROM [stg].[Qe] ORDER BY OrderDate, OrderId"));
+            Assert.Equal(new[] { "2024-01-01|1", "2024-01-02|2", "2024-01-03|3" }, fixture.Query("SELECT * FROM [stg].[Qe] ORDER BY OrderDate, OrderId"));
+            fixture.Query("DELETE FROM [stg].[Qe] WHERE OrderId > 1; INSERT INTO [stg].[Qe] VALUES ('2024-01-02', 0)");
+
+            fixture.RunActions(action);
+            Assert.Equal(new[] { "2024-01-01|1", "2024-01-02|0", "2024-01-03|3" }, fixture.Query("SELECT * FROM [stg].[Qe] ORDER BY OrderDate, OrderId"));
 
             try
             {
@@ -82,7 +86,7 @@ namespace DWJobs.Tests
             {
                 AppConfiguration.IsNonInitialFullLoad = false;
             }
-            Assert.Equal(new[] { "2024-01-01|1", "2024-01-02|0", "2024-01-02|2", "2024-01-03|3", "2024-01-03|3" }, fixture.Query("SELECT * FROM [stg].[Qe] ORDER BY OrderDate, OrderId"));
+            Assert.Equal(new[] { "2024-01-01|1", "2024-01-01|1", "2024-01-02|0", "2024-01-02|2", "2024-01-03|3", "2024-01-03|3" }, fixture.Query("SELECT * FROM [stg].[Qe] ORDER BY OrderDate, OrderId"));
         }
 
         [Fact]

@@ -48,8 +48,10 @@ namespace DWJobs.Tests
             db.ProcessFile(file, null, "Name|Qty", ";", "\n", new DateTime(2024, 1, 1), "D", "stg", "Sdb", false, true, null, "EFF_DATE", null);
             db.ProcessFile(null, "INSERT #NewData VALUES   ( 'c','3' )\r\n                       , ( 'd',NULL )\r\nGO\r\nINSERT #NewData VALUES   ( 'e','5' )\r\n", "Name|Qty", ",", "\r\n",
                            new DateTime(2024, 1, 2), "D", "stg", "Sdb", false, false, "UPDATE [stg].[Sdb] SET Qty = Qty * 10 WHERE D = 'EFF_DATE'", "EFF_DATE", null);
+            File.WriteAllText(file, "\n\n");
+            db.ProcessFile(file, null, "Name|Qty", ";", "\n", null, "D", "stg", "Sdb", false, true, "UPDATE [stg].[Sdb] SET Name = upper(Name) WHERE D = '2024-01-01'", "EFF_DATE", null);
 
-            Assert.Equal(new[] { "2024-01-01|a|1", "2024-01-01|b|NULL", "2024-01-02|c|30", "2024-01-02|d|NULL", "2024-01-02|e|50" },
+            Assert.Equal(new[] { "2024-01-01|A|1", "2024-01-01|B|NULL", "2024-01-02|c|30", "2024-01-02|d|NULL", "2024-01-02|e|50" },
                          fixture.Query("SELECT D, Name, Qty FROM [stg].[Sdb] ORDER BY D, Name"));
         }
 
@@ -60,7 +62,7 @@ namespace DWJobs.Tests
             db.ExecuteStoredProcedure(fixture.ConnectionString(), "CREATE TABLE [stg].[Snd] (D TEXT)", false, null);
             DateTime? next;
             db.GetNextDateToLoad("D", "stg", "Snd", out next);
-            Assert.Null(next);
+            Assert.Equal(new DateTime(1900, 1, 1), next);
 
             db.DoPostLoadProcessing(new DateTime(2024, 2, 1), new DateTime(2024, 2, 3), "INSERT INTO [stg].[Snd] VALUES ('FIRST_EFF_DATE'), ('LAST_EFF_DATE')", "FIRST_EFF_DATE", "LAST_EFF_DATE", null);
             db.GetNextDateToLoad("D", "stg", "Snd", out next);
