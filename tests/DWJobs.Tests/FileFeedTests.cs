@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using DWJobs.Common.AppEnvironment;
 using DWJobs.DataSourceLoader;
@@ -62,9 +63,20 @@ namespace DWJobs.Tests
             foreach (var day in new[] { "01", "02", "03" })
                 File.WriteAllText(Path.Combine(input, "trades_202403" + day + ".csv"), "TradeDate,Id\r\n2024-03-" + day + "," + day + "\r\n");
             var action = Action("Fp", input, processed, @"<DateKeyColumn value='TradeDate'/><NumberOfParallelProcesses value='2'/>
-  <PreLoadAction><ExecuteSQL value='CREATE TABLE IF NOT EXISTS [stg].[Fp] (TradeDate TEXT, Id INTEGER)'/></PreLoadAction>", TRADES_CSV);
+  <PreLoadAction><ExecuteSQL value='CREATE TABLE IF NOT EXISTS [stg].[Fp] (TradeDate TEXT, Id INTEGER)'/></PreLoadAction>
+  <PostEffDateLoadAction><ExecuteSQL value='SELECT count(*) FROM (WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x &lt; 2000000) SELECT x FROM c)'/></PostEffDateLoadAction>", TRADES_CSV);
 
-            Assert.Equal(new[] { true }, fixture.RunActions(action));
+            // each date takes a while, and no wait on the threads lasts long enough for one to finish
+            var timeout = typeof(ProcessFeed).GetField("TIMEOUT_MINUTES_ON_PARALLEL_PROCESSES", BindingFlags.NonPublic | BindingFlags.Static);
+            timeout.SetValue(null, 0);
+            try
+            {
+                Assert.Equal(new[] { true }, fixture.RunActions(action));
+            }
+            finally
+            {
+                timeout.SetValue(null, 7);
+            }
             Assert.Equal(new[] { "2024-03-01|1", "2024-03-02|2", "2024-03-03|3" }, fixture.Query("SELECT * FROM [stg].[Fp] ORDER BY TradeDate"));
         }
 

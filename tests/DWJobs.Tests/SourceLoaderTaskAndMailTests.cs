@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using DWJobs.Common;
+using DWJobs.Common.AppEnvironment;
 using Xunit;
 
 namespace DWJobs.Tests
@@ -64,8 +67,8 @@ namespace DWJobs.Tests
             Assert.Equal("Error processing TaskLog tabte. Could not convert start date value abc from xml file to a date or date offset", e.Message);
         }
 
-        /// <summary>Runs the program while a local SMTP server on port 25 takes one message; returns the message.</summary>
-        private string RunAndReceiveMail(string tableActions, out ProgramRun run)
+        /// <summary>Sends while a local SMTP server on port 25 takes one message; returns the message.</summary>
+        private string ReceiveMail(Action send)
         {
             var listener = new TcpListener(IPAddress.Loopback, 25);
             listener.Start();
@@ -95,7 +98,7 @@ namespace DWJobs.Tests
                         return message.ToString().Replace("=\r\n", "");
                     }
                 });
-                run = fixture.RunProgram(tableActions, null, "DEFAULT", "LoadSourceData", "mailToList=ops@example.test");
+                send();
                 Assert.True(received.Wait(TimeSpan.FromSeconds(30)));
                 return received.Result;
             }
@@ -103,6 +106,27 @@ namespace DWJobs.Tests
             {
                 listener.Stop();
             }
+        }
+
+        private string RunAndReceiveMail(string tableActions, out ProgramRun run)
+        {
+            ProgramRun programRun = null;
+            var mail = ReceiveMail(() => programRun = fixture.RunProgram(tableActions, null, "DEFAULT", "LoadSourceData", "mailToList=ops@example.test"));
+            run = programRun;
+            return mail;
+        }
+
+        [Fact]
+        public void MailAttachesEachFileUnderItsName()
+        {
+            var file = Path.Combine(fixture.NewFolder("mail"), "result.txt");
+            File.WriteAllText(file, "attached row");
+
+            var mail = ReceiveMail(() => Mailer.SendMailMessage("a@example.test", "ops@example.test", "Result", "See attachment",
+                                                                new Dictionary<string, string> { { file, "Report.txt" } }, AppConfiguration.Log));
+
+            Assert.Contains("name=Report.txt", mail);
+            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("attached row")), mail);
         }
 
         [Fact]

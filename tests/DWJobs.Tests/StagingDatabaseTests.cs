@@ -85,7 +85,7 @@ namespace DWJobs.Tests
 
             Assert.Equal(new[] { "Id,Name,Price", "1,\"a,b\",1.5", "2,,2" }, File.ReadAllLines(Path.Combine(folder, "r.csv")));
             Assert.Equal("1|a,b|1.5\n2||2\n", File.ReadAllText(Path.Combine(folder, "r.txt")));
-            Assert.Equal(new[] { "Id,Name,Price", "1,a,b,1.5", "2,,2" }, DatabaseHelper.DumpSelectResultToList("SELECT * FROM [src].[Sv] ORDER BY Id", source));
+            Assert.Equal(new[] { "Id,Name,Price", "1,\"a,b\",1.5", "2,,2" }, DatabaseHelper.DumpSelectResultToList("SELECT * FROM [src].[Sv] ORDER BY Id", source));
         }
 
         [Fact]

@@ -34,13 +34,15 @@ namespace DWJobs.Tests
         {
             try
             {
-                AppConfiguration.SetOverrides(new[] { "DEFAULT", "UpdateStatisticsInStagingDB", "mailToList=ops@example.test", "nonInitialFullLoad=Y", "startDateToLoad=01/31/2024" });
+                AppConfiguration.SetOverrides(new[] { "DEFAULT", "UpdateStatisticsInStagingDB", "mailToList=ops@example.test", "nonInitialFullLoad=Y", "startDateToLoad=01/31/2024", "dimStartDateToLoad=01/05/2024" });
 
                 Assert.Equal("DEFAULT", AppConfiguration.Environment);
                 Assert.Equal(AppConfiguration.JobType.UpdateStatisticsInStagingDB, AppConfiguration.Job);
                 Assert.Equal("ops@example.test", AppConfiguration.MailToList);
                 Assert.True(AppConfiguration.IsNonInitialFullLoad);
                 Assert.Equal(new DateTime(2024, 1, 31), AppConfiguration.StartDateToLoad);
+                Assert.Equal(new DateTime(2024, 1, 5), AppConfiguration.DIMStartDateToLoad);
+                Assert.Null(AppConfiguration.SSASStartDateToLoad);
                 Assert.Contains("DEFAULT_UpdateStatisticsInStagingDB_", AppConfiguration.LogFileName);
             }
             finally
@@ -94,7 +96,7 @@ namespace DWJobs.Tests
         {
             var actions = Parse(@"
 <TableAction><Active value='true'/><SchemaName value='stg'/><TableName value='Sql'/>
-  <ReplaceExisting value='true'/><TruncateExisting value='true'/>
+  <ReplaceExisting value='false'/><TruncateExisting value='true'/>
   <FieldTransformations><FieldTransformation FieldName='D' TransformType='DATE_FORMAT' TransformFrom='MM/dd/yyyy' TransformTo='yyyy-MM-dd'/></FieldTransformations>
   <DataSource><SqlDataSource><ConnectionString value='Data Source=x'/><Sql value='[src].[P]'/><IsStoredProcedure value='true'/>
     <ProcParameters><ProcParameter Name='@D' Type='DATE' Value='2024-01-31'/><ProcParameter Name='@N' Type='INT' Value='NULL'/></ProcParameters>
@@ -104,8 +106,8 @@ namespace DWJobs.Tests
 
             var sql = actions[0];
             Assert.Equal(TableLoadAction.LoaderDataSourceType.SqlDataSource, sql.DataSourceType);
-            Assert.True(sql.ReplaceExisting);
-            Assert.False(sql.TruncateExisting);
+            Assert.False(sql.ReplaceExisting);
+            Assert.True(sql.TruncateExisting);
             Assert.Equal("Data Source=x", sql.ConnectionString);
             Assert.True(sql.IsStoredProcedure);
             Assert.Equal(new[] { "@D DATE 2024-01-31", "@N INT NULL" }, sql.ProcedureParameters.Select(p => p.ParamName + " " + p.ParamType + " " + p.ParamValue));

@@ -101,7 +101,7 @@ namespace DWJobs.DataSourceLoader
 
             if (xel.Element(ns + "ReplaceExisting") != null)
                 tla.ReplaceExisting = bool.Parse(xel.Element(ns + "ReplaceExisting").Attribute("value").Value);
-            else if (xel.Element(ns + "TruncateExisting") != null)
+            if (xel.Element(ns + "TruncateExisting") != null)
                 tla.TruncateExisting = bool.Parse(xel.Element(ns + "TruncateExisting").Attribute("value").Value);
             if (xel.Element(ns + "FieldTransformations") != null)
             {

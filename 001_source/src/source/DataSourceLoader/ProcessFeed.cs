@@ -304,6 +304,8 @@ namespace DWJobs.DataSourceLoader
                 var eventsToWaitOn = manualResetEventList.ToArray();
                 //wait until one of the events get signalled within some time period (determined by WaitAny)
                 int signaledEventIndex = WaitHandle.WaitAny(eventsToWaitOn, new TimeSpan(0, TIMEOUT_MINUTES_ON_PARALLEL_PROCESSES, 0));
+                if (signaledEventIndex == WaitHandle.WaitTimeout)
+                    continue; //no thread has finished yet - keep waiting
 
                 log.InfoFormat("Received notification from thread processing date {0}.", loadStates[signaledEventIndex].DateToProcessInThread.ToString("yyyy-MM-dd"));
 
@@ -325,6 +327,7 @@ namespace DWJobs.DataSourceLoader
 
                         failureControl = 0;
                         //Remove the state related to this thread (which obvioulsy drins since its trhead failed
+                        manualResetEventList[signaledEventIndex].Dispose();
                         manualResetEventList.RemoveAt(signaledEventIndex);
                         loadStates.RemoveAt(signaledEventIndex);
                         threadList.RemoveAt(signaledEventIndex);
@@ -356,6 +359,7 @@ namespace DWJobs.DataSourceLoader
                         numberOfThreads--;
 
                         //Remove the state related to this thread (which obvioulsy drins since its done with the dates)
+                        manualResetEventList[signaledEventIndex].Dispose();
                         manualResetEventList.RemoveAt(signaledEventIndex);
                         loadStates.RemoveAt(signaledEventIndex);
                         threadList.RemoveAt(signaledEventIndex);
@@ -376,6 +380,7 @@ namespace DWJobs.DataSourceLoader
                 }
 
                 //Create event that indicates next thread to be done.
+                manualResetEventList[signaledEventIndex].Dispose();
                 manualResetEventList[signaledEventIndex] = new ManualResetEvent(false);
 
                 //Create thread that will pick up processing the next available date.
@@ -399,7 +404,8 @@ namespace DWJobs.DataSourceLoader
             {
                 IProcessFeed processFeed = FeedProcessorFactory.Create(loadState.ThisFeed.FeedTableLoadAction, loadState.ThisFeed.FeedStagingDB);
                 ((ProcessFeed)processFeed).filesForEffectiveDates = loadState.ThisFeed.filesForEffectiveDates;
-                processFeed.ProcessEffectiveDate(loadState.DateToProcessInThread);
+                if (!processFeed.ProcessEffectiveDate(loadState.DateToProcessInThread))
+                    throw new ApplicationException("The load reported a failure.");
             }
             catch (Exception ex)
             {
@@ -419,7 +425,7 @@ namespace DWJobs.DataSourceLoader
             //been delimited using some ode like FileHelpers. 
             //In this case we do not care about fixed 
             //width columns
-            TextFieldParser reader = new TextFieldParser(filePath);
+            using TextFieldParser reader = new TextFieldParser(filePath);
             reader.TextFieldType = FieldType.Delimited;
             //set delimiters
             reader.SetDelimiters(fieldDelimiter);

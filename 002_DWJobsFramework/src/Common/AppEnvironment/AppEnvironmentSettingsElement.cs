@@ -191,7 +191,7 @@ namespace DWJobs.Common.AppEnvironment
         [ConfigurationProperty("debug", IsRequired = false, DefaultValue = "N")]
         public string Debug
         {
-            get { return ((string)this["debug"]).Substring(0,1); }
+            get { return ((string)this["debug"]).Substring(0, Math.Min(1, ((string)this["debug"]).Length)); }
         }
 
         [ConfigurationProperty("dwDBConnectionString", IsRequired = false, DefaultValue = null)]

@@ -166,7 +166,10 @@ namespace DWJobs.Common
                 {
                     if (i != 0)
                         rows.Append(",");
-                    rows.Append(row[i].ToString());
+                    if (row[i].ToString().Contains(",") || row[i].ToString().Contains("\"") || row[i].ToString().Contains("\n"))
+                        rows.Append("\"" + row[i].ToString().Replace("\"", "\"\"") + "\"");
+                    else
+                        rows.Append(row[i].ToString());
                 }
                 csvFile.Add(rows.ToString());
             }

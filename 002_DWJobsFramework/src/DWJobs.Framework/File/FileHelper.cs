@@ -67,7 +67,7 @@ namespace DWJobs.Common
         public static string GetFilePathForTimestampFile(string filePath, string fileNamePrefix, string fileExtension, bool appendTempFileNameForUniqueness)
         {
             if (filePath == null)
-                filePath = Path.GetDirectoryName(Path.GetTempFileName());
+                filePath = Path.GetTempPath();
 
             if (fileNamePrefix == null)
                 fileNamePrefix = "";
@@ -87,7 +87,7 @@ namespace DWJobs.Common
                                 date.Hour,
                                 date.Minute,
                                 date.Second,
-                                appendTempFileNameForUniqueness?"_"+Path.GetFileNameWithoutExtension(Path.GetTempFileName()):"",
+                                appendTempFileNameForUniqueness?"_"+Path.GetFileNameWithoutExtension(Path.GetRandomFileName()):"",
                                 fileExtension
                             );
             // delete the file if already exists
@@ -261,7 +261,7 @@ namespace DWJobs.Common
         public static void DeleteOldResultFiles(string reportResultFilesPath, log4net.ILog log)
         {
             // Only delete files with a time stamp name. Do not delete excel files which might be used for Excel reports
-            Regex r = new Regex(@"^20[0-9][0-9][01][0-9][0-3][0-9]_[0-9][0-9][0-9][0-9][0-9][0-9]_[A-Z0-9]+\.TMP$");
+            Regex r = new Regex(@"^ AS OF 20[0-9][0-9][01][0-9][0-3][0-9]_[0-9][0-9][0-9][0-9][0-9][0-9]_[A-Z0-9]+\.TXT$");
 
             try
             {

@@ -32,9 +32,9 @@ namespace DWJobs.Common
                     if (attachmentFilePathAndUserName != null)
                     {
                         foreach (KeyValuePair<string, string> fileAndUserName in attachmentFilePathAndUserName)
-                            AddAttachment(message, fileAndUserName.Value, fileAndUserName.Key);
+                            AddAttachment(message, fileAndUserName.Key, fileAndUserName.Value);
                     }
-                    SmtpClient client = new SmtpClient(SmtpServer);
+                    using SmtpClient client = new SmtpClient(SmtpServer);
                     client.UseDefaultCredentials = true;
                     log.Info(string.Format("Sending e-mail message  From: {0}  To: {1}  Subject: {2}", from, to, subject));
                     client.Send(message);

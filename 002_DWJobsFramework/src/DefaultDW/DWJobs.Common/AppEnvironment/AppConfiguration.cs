@@ -164,7 +164,7 @@ namespace DWJobs.Common.AppEnvironment
                     throw new ApplicationException("Error getting DIMStartDateToLoad");
                 }
             }
-            set { GetEnvironmentSettings().SSASStartDateToLoad = value.Value.ToString("MM/dd/yyyy"); }
+            set { GetEnvironmentSettings().DIMStartDateToLoad = value.Value.ToString("MM/dd/yyyy"); }
         }
         
         public static DateTime? EndDateToLoad {
@@ -373,6 +373,8 @@ namespace DWJobs.Common.AppEnvironment
         internal static AppEnvironmentSettingsElement GetEnvironmentSettings() {
             try {
                 var enivSettings = AppSettingsPerEnvironmentSection.Current.AppEnvironmentSettings[Environment];
+                if (enivSettings == null)
+                    throw new ApplicationException("");
                 return enivSettings;
             } catch {
                 var m = string.Format("Cannot find settings for \"{0}\" environment.", Environment);
