@@ -68,6 +68,7 @@ namespace DWJobs.Tests
 
             // each date takes a while, and no wait on the threads lasts long enough for one to finish
             var timeout = typeof(ProcessFeed).GetField("TIMEOUT_MINUTES_ON_PARALLEL_PROCESSES", BindingFlags.NonPublic | BindingFlags.Static);
+            var minutes = timeout.GetValue(null);
             timeout.SetValue(null, 0);
             try
             {
@@ -75,7 +76,7 @@ namespace DWJobs.Tests
             }
             finally
             {
-                timeout.SetValue(null, 7);
+                timeout.SetValue(null, minutes);
             }
             Assert.Equal(new[] { "2024-03-01|1", "2024-03-02|2", "2024-03-03|3" }, fixture.Query("SELECT * FROM [stg].[Fp] ORDER BY TradeDate"));
         }

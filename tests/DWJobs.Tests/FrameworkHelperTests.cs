@@ -27,7 +27,7 @@ namespace DWJobs.Tests
             {
                 File.WriteAllText(Path.Combine(results, "report.xlsx"), "");
                 var saved = FileHelper.SaveReportResult(new[] { "row" }, results, "share:");
-                Assert.Matches("^share:.* as of [0-9]{8}_[0-9]{6}_[a-z0-9]+.txt$", saved);
+                Assert.Matches("^share:.* as of [0-9]{8}_[0-9]{6}_[a-z0-9]+\\.txt$", saved);
                 Assert.StartsWith(temp, FileHelper.GetFilePathForTimestampFile(null, "p", "txt"));
                 Assert.Empty(Directory.GetFiles(temp));
 
