@@ -9,4 +9,4 @@ if ! (exec 3<> /dev/tcp/127.0.0.1/1433) 2> /dev/null; then
     nohup dotnet stubs/StagingServer/bin/Debug/net10.0/StagingServer.dll 1433 data > data/server.log 2>&1 &
     for i in $(seq 50); do (exec 3<> /dev/tcp/127.0.0.1/1433) 2> /dev/null && break; sleep 0.2; done
 fi
-dotnet 001_source/src/bin/Debug/net10.0/DWJobs.DataSourceLoader.dll "$@"
+dotnet DWJobs.DataSourceLoader/bin/Debug/net10.0/DWJobs.DataSourceLoader.dll "$@"

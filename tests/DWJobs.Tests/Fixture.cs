@@ -77,7 +77,7 @@ namespace DWJobs.Tests
             while (!File.Exists(Path.Combine(root, "DWJobs.sln")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-            var bin = Path.Combine(root, "001_source", "src", "bin", configuration, "net10.0");
+            var bin = Path.Combine(root, "DWJobs.DataSourceLoader", "bin", configuration, "net10.0");
             var dir = NewFolder("run");
             foreach (var file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/logs/")))
             {
