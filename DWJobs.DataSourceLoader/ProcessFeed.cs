@@ -22,7 +22,7 @@ namespace DWJobs.DataSourceLoader
         protected static string[] DATE_FORMATS = new string[] { "yyyyMMdd", "yyyy-MM-dd", "MM/dd/yyyy" };
         protected static string EFFECTIVE_DATE_PLACEHOLDER_STRING = "EFF_DATE";
         protected static string FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING = "FIRST_EFF_DATE";
-        protected static string LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING = "LAST_EFF_DATE";
+        protected static string LAST_EFFECTIVE_DATE_PLACEHOLDER_STRING = "LAST_EFF_DATE";
         protected static string PROCESSED_BY_DEFAULT = null;
 
         private log4net.ILog log = null;
@@ -213,7 +213,7 @@ namespace DWJobs.DataSourceLoader
 
             if (this.FeedTableLoadAction.PreLoadAction.Count > 0 && wasSuccessful == true)
             {
-                this.FeedStagingDB.DoPostLoadProcessing(datesToProcess == null ? null : datesToProcess.FirstOrDefault(), datesToProcess == null ? null : datesToProcess.LastOrDefault(), string.Join(" ", this.FeedTableLoadAction.PreLoadAction.ToArray()), ProcessFeed.FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, ProcessFeed.LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
+                this.FeedStagingDB.DoPostLoadProcessing(datesToProcess == null ? null : datesToProcess.FirstOrDefault(), datesToProcess == null ? null : datesToProcess.LastOrDefault(), string.Join(" ", this.FeedTableLoadAction.PreLoadAction.ToArray()), ProcessFeed.FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, ProcessFeed.LAST_EFFECTIVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
             }
 
             if (datesToProcess == null)
@@ -233,7 +233,7 @@ namespace DWJobs.DataSourceLoader
 
             if (this.FeedTableLoadAction.PostLoadAction.Count > 0 && wasSuccessful == true)
             {
-                this.FeedStagingDB.DoPostLoadProcessing(datesToProcess == null ? null : datesToProcess.First(), datesToProcess == null ? null : datesToProcess.Last(), string.Join(" ", this.FeedTableLoadAction.PostLoadAction.ToArray()), ProcessFeed.FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, ProcessFeed.LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
+                this.FeedStagingDB.DoPostLoadProcessing(datesToProcess == null ? null : datesToProcess.First(), datesToProcess == null ? null : datesToProcess.Last(), string.Join(" ", this.FeedTableLoadAction.PostLoadAction.ToArray()), ProcessFeed.FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, ProcessFeed.LAST_EFFECTIVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
             }
 
             return wasSuccessful;

@@ -41,9 +41,7 @@ namespace DWJobs.DataSourceLoader
                 }
                 else
                 {
-                    IEnumerable<DWJobs.DataSourceLoader.TableLoadAction> loadActions = TableActionsParser.LoadConfigurationDocument(AppConfiguration.InputConfigFile);
-
-                    DWJobs.DataSourceLoader.TableLoadAction[] actions = loadActions.ToArray<DWJobs.DataSourceLoader.TableLoadAction>();
+                    TableLoadAction[] actions = TableActionsParser.LoadConfigurationDocument(AppConfiguration.InputConfigFile).ToArray();
                     foreach (var a in actions) // for each entry in the file
                     {
                         IProcessFeed action = FeedProcessorFactory.Create(a, new StagingDatabase(AppConfiguration.DestDBConnectionString, AppConfiguration.DBProviderName, AppConfiguration.Log, AppConfiguration.Debug));
@@ -109,7 +107,7 @@ namespace DWJobs.DataSourceLoader
                     {
                         sMailbody = sMailbody + "\n\nLog File name: \"file://" + AppConfiguration.LogFileName+"\"";
                         sMailbody = sMailbody + "\n\n" + sTotalProcessingText;
-                        DWJobs.Common.Mailer.SendMailMessage("DataSourceLoader@mailer.example", AppConfiguration.MailToList
+                        Mailer.SendMailMessage("DataSourceLoader@mailer.example", AppConfiguration.MailToList
                                     , sMailSubjectLine, sMailbody, null, AppConfiguration.Log);
                     }
                 }
@@ -129,8 +127,8 @@ namespace DWJobs.DataSourceLoader
 
         static void RunUpdateStatisticsInStagingDB()
         {
-            var fdbHelper = new StagingDatabase(AppConfiguration.DestDBConnectionString, AppConfiguration.DBProviderName, AppConfiguration.Log, AppConfiguration.Debug);
-            fdbHelper.UpdateStatisticsInStaging(true);
+            var stagingDB = new StagingDatabase(AppConfiguration.DestDBConnectionString, AppConfiguration.DBProviderName, AppConfiguration.Log, AppConfiguration.Debug);
+            stagingDB.UpdateStatisticsInStaging(true);
         }
    }
 }

@@ -22,7 +22,7 @@ namespace DWJobs.DataSourceLoader
 
             if (FeedTableLoadAction.PreLoadAction.Count != 0)
                 FeedStagingDB.DoPostLoadProcessing(null, null, string.Join(" ", FeedTableLoadAction.PreLoadAction.ToArray())
-                                        , FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
+                                        , FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, LAST_EFFECTIVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
 
 
             var fileName = Path.Combine(FeedTableLoadAction.DropFolderPath, FeedTableLoadAction.TableName + "_sql_" + Guid.NewGuid().ToString() + ".txt");
@@ -30,8 +30,7 @@ namespace DWJobs.DataSourceLoader
             string sql = FeedTableLoadAction.Sql;
             if (FeedTableLoadAction.Sql.Contains("<" +EFFECTIVE_DATE_PLACEHOLDER_STRING + ">"))
             {
-                DateTime? dateEnd;
-                dateEnd=null;
+                DateTime? dateEnd = null;
                 if (isNonInitialFullLoad)
                     dateEnd = new DateTime(1900, 1, 1); // transactions begin after
                 else
@@ -65,7 +64,7 @@ namespace DWJobs.DataSourceLoader
 
             if (FeedTableLoadAction.PostLoadAction.Count != 0)
                 FeedStagingDB.DoPostLoadProcessing(null, null, string.Join(" ",FeedTableLoadAction.PostLoadAction.ToArray())
-                                        , FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, LAST_EFFECTTVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
+                                        , FIRST_EFFECTIVE_DATE_PLACEHOLDER_STRING, LAST_EFFECTIVE_DATE_PLACEHOLDER_STRING, PROCESSED_BY_DEFAULT);
 
             TimeSpan tspan = DateTime.Now.Subtract(startTime);
             Log.InfoFormat("Process completed in {0} hours", tspan.TotalHours.ToString());

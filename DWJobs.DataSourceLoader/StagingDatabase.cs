@@ -316,11 +316,11 @@ namespace DWJobs.DataSourceLoader
             log.InfoFormat("Determining next date to Load for {0}.{1}", destTableSchema, destTableName);
 
             //Create the get next date procedure command.  Note it does not actually invoke the proc
-            const string loadDataSourceProcedureName = "[gen].[Get Next Date To Load Data Source]";
+            const string getNextDateToLoadProcedureName = "[gen].[Get Next Date To Load Data Source]";
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.InfoMessage += new SqlInfoMessageEventHandler(InfoMessageHandler);
-                SqlCommand command = new SqlCommand(loadDataSourceProcedureName, connection);
+                SqlCommand command = new SqlCommand(getNextDateToLoadProcedureName, connection);
                 command.CommandType = CommandType.StoredProcedure;
                 command.CommandTimeout = 0;
 
@@ -570,11 +570,11 @@ namespace DWJobs.DataSourceLoader
             log.Info("Running update statistics");
 
             //Create the update statistics procedure command.  Note it does not actually invoke the proc
-            const string updateStatsInDWProcedureName = "[stg].[Update Statistics In Staging DB]";
+            const string updateStatsInStagingProcedureName = "[stg].[Update Statistics In Staging DB]";
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.InfoMessage += new SqlInfoMessageEventHandler(InfoMessageHandler);
-                SqlCommand command = new SqlCommand(updateStatsInDWProcedureName, connection);
+                SqlCommand command = new SqlCommand(updateStatsInStagingProcedureName, connection);
                 command.CommandType = CommandType.StoredProcedure;
                 command.CommandTimeout = 0;
 

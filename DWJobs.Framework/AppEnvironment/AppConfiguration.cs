@@ -372,10 +372,10 @@ namespace DWJobs.Common.AppEnvironment
 
         internal static AppEnvironmentSettingsElement GetEnvironmentSettings() {
             try {
-                var enivSettings = AppSettingsPerEnvironmentSection.Current.AppEnvironmentSettings[Environment];
-                if (enivSettings == null)
+                var envSettings = AppSettingsPerEnvironmentSection.Current.AppEnvironmentSettings[Environment];
+                if (envSettings == null)
                     throw new ApplicationException("");
-                return enivSettings;
+                return envSettings;
             } catch {
                 var m = string.Format("Cannot find settings for \"{0}\" environment.", Environment);
                 Log.Error(m);
