@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Collections.Generic;
 using System.Linq;
 using DWJobs.Common.AppEnvironment;
 using DWJobs.Common;
